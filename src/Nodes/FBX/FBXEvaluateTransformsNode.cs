@@ -9,7 +9,6 @@ using VVVV.PluginInterfaces.V2;
 
 using VVVV.Utils;
 using VVVV.Utils.Streams;
-using VVVV.Utils.Linq;
 using VVVV.Utils.VMath;
 using VVVV.SkeletonInterfaces;
 

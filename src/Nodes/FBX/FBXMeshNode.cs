@@ -12,7 +12,6 @@ namespace VVVV.Nodes.FBX
     using VVVV.FBX;
     using VVVV.PluginInterfaces.V1;
     using VVVV.PluginInterfaces.V2;
-    using VVVV.Utils.VColor;
     using VVVV.Utils.VMath;
 
     [PluginInfo(Name="Mesh", Category="FBX", Author="cynomex", Tags="import, scene, asset")]
@@ -113,7 +112,7 @@ namespace VVVV.Nodes.FBX
             this.FVertexLayout[3] = new VertexComponent("MATERIALID", "R32_UInt", 4, 0x1c, 0);
             this.FVertexLayout[4] = new VertexComponent("SUBSETVERTEXID", "R32_UInt", 4, 0x20, 0);
             this.FVertexLayout[5] = new VertexComponent("FEATUREFLAGS", "R32_UInt", 4, 0x24, 0);
-            this.FVertSize[0] = 0x24;
+            this.FVertSize[0] = 0x28;
         }
 
         public virtual void Evaluate(int SpreadMax)
