@@ -14,13 +14,13 @@ using VVVV.Utils.VMath;
 
 namespace fbxsdk
 {
-    /// <summary>One record of the file: its name, properties and child records.</summary>
+    // One record of the file: its name, properties and child records.
     internal class Rec
     {
         public string Name;
         public List<object> P = new List<object>();
         public List<Rec> C = new List<Rec>();
-        public Rec this[string name] { get { return this.C.Find(c => c.Name == name); } }
+        public Rec this[string name] => this.C.Find(c => c.Name == name);
 
         public static Rec ReadBinary(BinaryReader r, bool wide)
         {
@@ -64,7 +64,7 @@ namespace fbxsdk
             return a;
         }
 
-        /// <summary>Reads the records of an ASCII file from position i up to a closing brace.</summary>
+        // Reads the records of an ASCII file from position i up to a closing brace.
         public static void ReadAscii(string s, ref int i, Rec parent)
         {
             while (true)
@@ -108,7 +108,7 @@ namespace fbxsdk
         }
     }
 
-    /// <summary>The managed object behind each fbxsdk struct.</summary>
+    // The managed object behind each fbxsdk struct.
     public class FbxObj
     {
         internal string Type, Name = "";
@@ -140,15 +140,15 @@ namespace fbxsdk
             return (T*)this.Ptr;
         }
 
-        internal static unsafe T* P<T>(FbxObj o) where T : unmanaged { return o == null ? null : o.P<T>(); }
+        internal static unsafe T* P<T>(FbxObj o) where T : unmanaged => o == null ? null : o.P<T>();
 
-        internal static FbxObj Of(IntPtr h) { return (FbxObj)GCHandle.FromIntPtr(h).Target; }
+        internal static FbxObj Of(IntPtr h) => (FbxObj)GCHandle.FromIntPtr(h).Target;
 
-        internal static unsafe FbxObj Of<T>(T* p) where T : unmanaged { return Of(*(IntPtr*)p); }
+        internal static unsafe FbxObj Of<T>(T* p) where T : unmanaged => Of(*(IntPtr*)p);
 
-        internal List<FbxObj> Sources<T>() { return this.Src.Select(s => s.Key).Where(o => typeof(T) == typeof(FbxObject) || o.Type == typeof(T).Name).ToList(); }
+        internal List<FbxObj> Sources<T>() => this.Src.Select(s => s.Key).Where(o => typeof(T) == typeof(FbxObject) || o.Type == typeof(T).Name).ToList();
 
-        internal IEnumerable<Rec> Props { get { return this.R["Properties70"]?.C ?? Enumerable.Empty<Rec>(); } }
+        internal IEnumerable<Rec> Props => this.R["Properties70"]?.C ?? Enumerable.Empty<Rec>();
 
         internal double[] Prop(string name, double def)
         {
@@ -156,7 +156,7 @@ namespace fbxsdk
             return p != null ? p.P.Skip(4).Select(Convert.ToDouble).ToArray() : new[] { def, def, def };
         }
 
-        internal double[] Array(string name) { return (double[])this.R[name]?.P[0]; }
+        internal double[] Array(string name) => (double[])this.R[name]?.P[0];
 
         internal static string Clean(object name)
         {
@@ -218,7 +218,7 @@ namespace fbxsdk
             }
         }
 
-        /// <summary>A property's value at time t: the current stack's curves where they animate it, else the file's value.</summary>
+        // A property's value at time t: the current stack's curves where they animate it, else the file's value.
         internal double[] Animated(string name, double def, long t)
         {
             var v = this.Prop(name, def);
@@ -275,51 +275,51 @@ namespace fbxsdk
     public struct FbxTime
     {
         internal long T;
-        public double GetSecondDouble() { return this.T / 46186158000.0; }
+        public double GetSecondDouble() => this.T / 46186158000.0;
         public void SetSecondDouble(double seconds) { this.T = (long)Math.Round(seconds * 46186158000.0); }
     }
 
     public struct FbxTimeSpan
     {
         internal FbxTime Start, Stop;
-        public FbxTime GetStart() { return this.Start; }
-        public FbxTime GetStop() { return this.Stop; }
+        public FbxTime GetStart() => this.Start;
+        public FbxTime GetStop() => this.Stop;
     }
 
     public class FbxStatus
     {
         internal string Error;
-        public string GetErrorString() { return this.Error; }
+        public string GetErrorString() => this.Error;
     }
 
-    /// <summary>A layer element, mapped by polygon vertex with direct reference.</summary>
+    // A layer element, mapped by polygon vertex with direct reference.
     public class FbxLayerElement
     {
         internal List<double[]> Data;
-        public List<double[]> GetDirectArray() { return this.Data; }
+        public List<double[]> GetDirectArray() => this.Data;
     }
 
     public unsafe struct FbxManager
     {
         private IntPtr h;
-        public static FbxManager* Create() { return new FbxObj { Type = "FbxManager" }.P<FbxManager>(); }
+        public static FbxManager* Create() => new FbxObj { Type = "FbxManager" }.P<FbxManager>();
         public void SetIOSettings(FbxIOSettings* settings) { }
     }
 
     public unsafe struct FbxIOSettings
     {
         private IntPtr h;
-        public static FbxIOSettings* Create(FbxManager* manager, string name) { return new FbxObj { Type = "FbxIOSettings", Name = name }.P<FbxIOSettings>(); }
+        public static FbxIOSettings* Create(FbxManager* manager, string name) => new FbxObj { Type = "FbxIOSettings", Name = name }.P<FbxIOSettings>();
     }
 
     public unsafe struct FbxImporter
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
+        private FbxObj O => FbxObj.Of(this.h);
 
-        public static FbxImporter* Create(FbxManager* manager, string name) { return new FbxObj { Type = "FbxImporter", Name = name }.P<FbxImporter>(); }
+        public static FbxImporter* Create(FbxManager* manager, string name) => new FbxObj { Type = "FbxImporter", Name = name }.P<FbxImporter>();
 
-        /// <summary>Reads the file's records; false with an error text when it is no FBX file.</summary>
+        // Reads the file's records; false with an error text when it is no FBX file.
         public bool Initialize(string fileName, int fileFormat, FbxIOSettings* settings)
         {
             var o = this.O;
@@ -350,7 +350,7 @@ namespace fbxsdk
             return o.Error == null;
         }
 
-        public FbxStatus GetStatus() { return new FbxStatus { Error = this.O.Error }; }
+        public FbxStatus GetStatus() => new FbxStatus { Error = this.O.Error };
 
         public void GetFileVersion(out int major, out int minor, out int revision)
         {
@@ -360,7 +360,7 @@ namespace fbxsdk
             revision = v % 100;
         }
 
-        /// <summary>Builds the scene's objects from the file's records and joins them by its connections.</summary>
+        // Builds the scene's objects from the file's records and joins them by its connections.
         public bool Import(FbxScene* scene)
         {
             var file = this.O.File;
@@ -391,31 +391,30 @@ namespace fbxsdk
     public unsafe struct FbxObject
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public string GetName() { return this.O.Name; }
-        public string GetTypeName() { return this.O.Type; }
-        public int GetSrcObjectCount() { return this.O.Src.Count; }
-        public FbxObject* GetSrcObject(int index) { return this.O.Src[index].Key.P<FbxObject>(); }
+        private FbxObj O => FbxObj.Of(this.h);
+        public string GetName() => this.O.Name;
+        public string GetTypeName() => this.O.Type;
+        public int GetSrcObjectCount() => this.O.Src.Count;
+        public FbxObject* GetSrcObject(int index) => this.O.Src[index].Key.P<FbxObject>();
     }
 
     public unsafe struct FbxScene
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public static FbxScene* Create(FbxManager* manager, string name) { return new FbxObj { Type = "FbxScene", Name = name }.P<FbxScene>(); }
-        public string GetName() { return this.O.Name; }
-        public FbxNode* GetRootNode() { return FbxObj.P<FbxNode>(this.O.Root); }
-        public int GetSrcObjectCount<T>() { return this.O.Sources<T>().Count; }
-        public T* GetSrcObject<T>(int index) where T : unmanaged { return this.O.Sources<T>()[index].P<T>(); }
+        private FbxObj O => FbxObj.Of(this.h);
+        public static FbxScene* Create(FbxManager* manager, string name) => new FbxObj { Type = "FbxScene", Name = name }.P<FbxScene>();
+        public string GetName() => this.O.Name;
+        public FbxNode* GetRootNode() => FbxObj.P<FbxNode>(this.O.Root);
+        public int GetSrcObjectCount<T>() => this.O.Sources<T>().Count;
+        public T* GetSrcObject<T>(int index) where T : unmanaged => this.O.Sources<T>()[index].P<T>();
         public void SetCurrentAnimationStack(FbxAnimStack* stack) { this.O.Stack = FbxObj.Of(stack); }
-        public FbxAnimStack* GetCurrentAnimationStack() { return FbxObj.P<FbxAnimStack>(this.O.Stack); }
     }
 
     public unsafe struct FbxAnimStack
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public string GetName() { return this.O.Name; }
+        private FbxObj O => FbxObj.Of(this.h);
+        public string GetName() => this.O.Name;
 
         public FbxTimeSpan GetLocalTimeSpan()
         {
@@ -440,19 +439,19 @@ namespace fbxsdk
     public unsafe struct FbxNode
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public string GetName() { return this.O.Name; }
-        public FbxNode* GetParent() { return FbxObj.P<FbxNode>(this.O.Dst.FirstOrDefault(d => d.Type == "FbxNode")); }
-        public int GetChildCount() { return this.O.Sources<FbxNode>().Count; }
-        public FbxNode* GetChild(int index) { return this.O.Sources<FbxNode>()[index].P<FbxNode>(); }
-        public FbxMesh* GetMesh() { return FbxObj.P<FbxMesh>(this.O.Sources<FbxMesh>().FirstOrDefault()); }
-        public FbxNodeAttribute* GetNodeAttribute() { return FbxObj.P<FbxNodeAttribute>(this.O.Src.Select(s => s.Key).FirstOrDefault(o => o.Type == "FbxMesh" || o.Type == "FbxNodeAttribute")); }
-        public int GetMaterialCount() { return this.O.Sources<FbxSurfaceMaterial>().Count; }
-        public FbxSurfaceMaterial* GetMaterial(int index) { return this.O.Sources<FbxSurfaceMaterial>()[index].P<FbxSurfaceMaterial>(); }
-        public Matrix4x4 EvaluateLocalTransform(FbxTime time = default(FbxTime)) { return this.O.Local(time.T); }
-        public Matrix4x4 EvaluateGlobalTransform(FbxTime time = default(FbxTime)) { return this.O.Global(time.T); }
+        private FbxObj O => FbxObj.Of(this.h);
+        public string GetName() => this.O.Name;
+        public FbxNode* GetParent() => FbxObj.P<FbxNode>(this.O.Dst.FirstOrDefault(d => d.Type == "FbxNode"));
+        public int GetChildCount() => this.O.Sources<FbxNode>().Count;
+        public FbxNode* GetChild(int index) => this.O.Sources<FbxNode>()[index].P<FbxNode>();
+        public FbxMesh* GetMesh() => FbxObj.P<FbxMesh>(this.O.Sources<FbxMesh>().FirstOrDefault());
+        public FbxNodeAttribute* GetNodeAttribute() => FbxObj.P<FbxNodeAttribute>(this.O.Src.Select(s => s.Key).FirstOrDefault(o => o.Type == "FbxMesh" || o.Type == "FbxNodeAttribute"));
+        public int GetMaterialCount() => this.O.Sources<FbxSurfaceMaterial>().Count;
+        public FbxSurfaceMaterial* GetMaterial(int index) => this.O.Sources<FbxSurfaceMaterial>()[index].P<FbxSurfaceMaterial>();
+        public Matrix4x4 EvaluateLocalTransform(FbxTime time = default(FbxTime)) => this.O.Local(time.T);
+        public Matrix4x4 EvaluateGlobalTransform(FbxTime time = default(FbxTime)) => this.O.Global(time.T);
 
-        /// <summary>The geometric transform: GeometricScaling, GeometricRotation, then GeometricTranslation.</summary>
+        // The geometric transform: GeometricScaling, GeometricRotation, then GeometricTranslation.
         public Matrix4x4 GetGeometricTransform()
         {
             var o = this.O;
@@ -464,19 +463,19 @@ namespace fbxsdk
     public unsafe struct FbxMesh
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public int GetSrcObjectCount<T>() { return this.O.Sources<T>().Count; }
-        public T* GetSrcObject<T>(int index) where T : unmanaged { return this.O.Sources<T>()[index].P<T>(); }
-        public int GetControlPointsCount() { return this.O.Cp.Count; }
-        public Vector3D GetControlPointAt(int index) { return this.O.Cp[index]; }
-        public int GetPolygonCount() { return this.O.Polys.Count; }
-        public int GetPolygonSize(int polygon) { return this.O.Polys[polygon].Length; }
-        public int GetPolygonVertex(int polygon, int position) { return this.O.Polys[polygon][position]; }
-        public int GetPolygonVertexIndex(int polygon) { return this.O.Polys.Take(polygon).Sum(p => p.Length); }
+        private FbxObj O => FbxObj.Of(this.h);
+        public int GetSrcObjectCount<T>() => this.O.Sources<T>().Count;
+        public T* GetSrcObject<T>(int index) where T : unmanaged => this.O.Sources<T>()[index].P<T>();
+        public int GetControlPointsCount() => this.O.Cp.Count;
+        public Vector3D GetControlPointAt(int index) => this.O.Cp[index];
+        public int GetPolygonCount() => this.O.Polys.Count;
+        public int GetPolygonSize(int polygon) => this.O.Polys[polygon].Length;
+        public int GetPolygonVertex(int polygon, int position) => this.O.Polys[polygon][position];
+        private int GetPolygonVertexIndex(int polygon) => this.O.Polys.Take(polygon).Sum(p => p.Length);
         public void GetUVSetNames(List<string> names) { names.AddRange(this.O.UVSets); }
-        public FbxLayerElement GetElementTangent(int index = 0) { return this.Element("Tangent"); }
-        public FbxLayerElement GetElementBinormal(int index = 0) { return this.Element("Binormal"); }
-        public FbxLayerElement GetElementMaterial(int index = 0) { return this.Element("Material"); }
+        public FbxLayerElement GetElementTangent(int index = 0) => this.Element("Tangent");
+        public FbxLayerElement GetElementBinormal(int index = 0) => this.Element("Binormal");
+        public FbxLayerElement GetElementMaterial(int index = 0) => this.Element("Material");
 
         private FbxLayerElement Element(string name)
         {
@@ -501,7 +500,7 @@ namespace fbxsdk
             return e != null;
         }
 
-        /// <summary>Gives each polygon vertex its polygon's normal (Newell's method), the reverse with CW winding.</summary>
+        // Gives each polygon vertex its polygon's normal (Newell's method), the reverse with CW winding.
         public bool GenerateNormals(bool overwrite = false, bool byCtrlPoint = false, bool cw = false)
         {
             var o = this.O;
@@ -528,7 +527,7 @@ namespace fbxsdk
             return v.Select(x => l != 0 ? x / l : 0).ToArray();
         }
 
-        /// <summary>Tangents and binormals for each polygon from its first three corners' positions and UVs.</summary>
+        // Tangents and binormals for each polygon from its first three corners' positions and UVs.
         public bool GenerateTangentsData(int uvSetLayerIndex, bool overwrite = false)
         {
             var o = this.O;
@@ -556,42 +555,42 @@ namespace fbxsdk
     public unsafe struct FbxSkin
     {
         private IntPtr h;
-        public int GetClusterCount() { return FbxObj.Of(this.h).Sources<FbxCluster>().Count; }
-        public FbxCluster* GetCluster(int index) { return FbxObj.Of(this.h).Sources<FbxCluster>()[index].P<FbxCluster>(); }
+        public int GetClusterCount() => FbxObj.Of(this.h).Sources<FbxCluster>().Count;
+        public FbxCluster* GetCluster(int index) => FbxObj.Of(this.h).Sources<FbxCluster>()[index].P<FbxCluster>();
     }
 
     public unsafe struct FbxCluster
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public FbxNode* GetLink() { return FbxObj.P<FbxNode>(this.O.Sources<FbxNode>().FirstOrDefault()); }
-        public double[] GetControlPointIndices() { return this.O.Array("Indexes") ?? new double[0]; }
-        public double[] GetControlPointWeights() { return this.O.Array("Weights") ?? new double[0]; }
-        public Matrix4x4 GetTransformMatrix() { return this.Matrix("Transform"); }
-        public Matrix4x4 GetTransformLinkMatrix() { return this.Matrix("TransformLink"); }
-        public Matrix4x4 GetTransformAssociateModelMatrix() { return this.Matrix("TransformAssociateModel"); }
+        private FbxObj O => FbxObj.Of(this.h);
+        public FbxNode* GetLink() => FbxObj.P<FbxNode>(this.O.Sources<FbxNode>().FirstOrDefault());
+        public double[] GetControlPointIndices() => this.O.Array("Indexes") ?? new double[0];
+        public double[] GetControlPointWeights() => this.O.Array("Weights") ?? new double[0];
+        public Matrix4x4 GetTransformMatrix() => this.Matrix("Transform");
+        public Matrix4x4 GetTransformLinkMatrix() => this.Matrix("TransformLink");
+        public Matrix4x4 GetTransformAssociateModelMatrix() => this.Matrix("TransformAssociateModel");
         private Matrix4x4 Matrix(string name) { var m = this.O.Array(name); return m != null ? new Matrix4x4(m) : VMath.IdentityMatrix; }
     }
 
     public unsafe struct FbxBlendShape
     {
         private IntPtr h;
-        public int GetBlendShapeChannelCount() { return FbxObj.Of(this.h).Sources<FbxBlendShapeChannel>().Count; }
-        public FbxBlendShapeChannel* GetBlendShapeChannel(int index) { return FbxObj.Of(this.h).Sources<FbxBlendShapeChannel>()[index].P<FbxBlendShapeChannel>(); }
+        public int GetBlendShapeChannelCount() => FbxObj.Of(this.h).Sources<FbxBlendShapeChannel>().Count;
+        public FbxBlendShapeChannel* GetBlendShapeChannel(int index) => FbxObj.Of(this.h).Sources<FbxBlendShapeChannel>()[index].P<FbxBlendShapeChannel>();
     }
 
     public unsafe struct FbxBlendShapeChannel
     {
         private IntPtr h;
-        public int GetTargetShapeCount() { return FbxObj.Of(this.h).Sources<FbxShape>().Count; }
-        public FbxShape* GetTargetShape(int index) { return FbxObj.Of(this.h).Sources<FbxShape>()[index].P<FbxShape>(); }
+        public int GetTargetShapeCount() => FbxObj.Of(this.h).Sources<FbxShape>().Count;
+        public FbxShape* GetTargetShape(int index) => FbxObj.Of(this.h).Sources<FbxShape>()[index].P<FbxShape>();
     }
 
     public unsafe struct FbxShape
     {
         private IntPtr h;
 
-        /// <summary>The shape's position of a control point of its mesh: the mesh's, moved by the shape's offset.</summary>
+        // The shape's position of a control point of its mesh: the mesh's, moved by the shape's offset.
         public Vector3D GetControlPointAt(int index)
         {
             var o = FbxObj.Of(this.h);
@@ -606,32 +605,32 @@ namespace fbxsdk
     public unsafe struct FbxSurfaceMaterial
     {
         private IntPtr h;
-        private FbxObj O { get { return FbxObj.Of(this.h); } }
-        public string GetName() { return this.O.Name; }
-        public string ShadingModel { get { return this.O.R["ShadingModel"] != null ? (string)this.O.R["ShadingModel"].P[0] : ""; } }
-        public bool MultiLayer { get { return this.O.R["MultiLayer"] != null && Convert.ToInt64(this.O.R["MultiLayer"].P[0]) != 0; } }
-        public FbxProperty GetFirstProperty() { return new FbxProperty { Owner = this.O, Index = 0 }; }
-        public FbxProperty GetNextProperty(FbxProperty property) { return new FbxProperty { Owner = this.O, Index = property.Index + 1 }; }
+        private FbxObj O => FbxObj.Of(this.h);
+        public string GetName() => this.O.Name;
+        public string ShadingModel => this.O.R["ShadingModel"] != null ? (string)this.O.R["ShadingModel"].P[0] : "";
+        public bool MultiLayer => this.O.R["MultiLayer"] != null && Convert.ToInt64(this.O.R["MultiLayer"].P[0]) != 0;
+        public FbxProperty GetFirstProperty() => new FbxProperty { Owner = this.O, Index = 0 };
+        public FbxProperty GetNextProperty(FbxProperty property) => new FbxProperty { Owner = this.O, Index = property.Index + 1 };
     }
 
     public class FbxProperty
     {
         internal FbxObj Owner;
         internal int Index;
-        private Rec R { get { return this.Owner.Props.ElementAtOrDefault(this.Index); } }
-        public bool IsValid() { return this.R != null; }
-        public string GetName() { return (string)this.R.P[0]; }
+        private Rec R => this.Owner.Props.ElementAtOrDefault(this.Index);
+        public bool IsValid() => this.R != null;
+        public string GetName() => (string)this.R.P[0];
 
-        /// <summary>The property's numbers, as double[].</summary>
-        public T Get<T>() { return (T)(object)this.R.P.Skip(4).Where(v => !(v is string)).Select(Convert.ToDouble).ToArray(); }
+        // The property's numbers, as double[].
+        public T Get<T>() => (T)(object)this.R.P.Skip(4).Where(v => !(v is string)).Select(Convert.ToDouble).ToArray();
 
         private List<FbxObj> Sources<T>()
         {
             return this.Owner.Src.Where(s => s.Value == this.GetName() && s.Key.Type == typeof(T).Name).Select(s => s.Key).ToList();
         }
 
-        public int GetSrcObjectCount<T>() { return this.Sources<T>().Count; }
-        public unsafe T* GetSrcObject<T>(int index) where T : unmanaged { return this.Sources<T>()[index].P<T>(); }
+        public int GetSrcObjectCount<T>() => this.Sources<T>().Count;
+        public unsafe T* GetSrcObject<T>(int index) where T : unmanaged => this.Sources<T>()[index].P<T>();
     }
 
     public unsafe struct FbxFileTexture
@@ -645,25 +644,25 @@ namespace fbxsdk
         }
     }
 
-    /// <summary>Polygon clean-up and triangulation of a scene's meshes, their layer elements kept by polygon vertex.</summary>
+    // Polygon clean-up and triangulation of a scene's meshes, their layer elements kept by polygon vertex.
     public unsafe class FbxGeometryConverter
     {
         public FbxGeometryConverter(FbxManager* manager) { }
 
-        /// <summary>Drops polygons with fewer than three distinct control points; gives how many were dropped.</summary>
+        // Drops polygons with fewer than three distinct control points; gives how many were dropped.
         public int RemoveBadPolygonsFromMeshes(FbxScene* scene)
         {
             return this.Rebuild(scene, p => p.Distinct().Count() < 3 ? new int[0][] : new[] { Enumerable.Range(0, p.Length).ToArray() });
         }
 
-        /// <summary>Splits each polygon into a fan of triangles; the legacy method is the same here.</summary>
+        // Splits each polygon into a fan of triangles; the legacy method is the same here.
         public bool Triangulate(FbxScene* scene, bool replace, bool legacy = false)
         {
             this.Rebuild(scene, p => Enumerable.Range(1, Math.Max(0, p.Length - 2)).Select(i => new[] { 0, i, i + 1 }).ToArray());
             return true;
         }
 
-        /// <summary>Replaces each polygon by the polygons that split gives, as lists of its corners.</summary>
+        // Replaces each polygon by the polygons that split gives, as lists of its corners.
         private int Rebuild(FbxScene* scene, Func<int[], int[][]> split)
         {
             int dropped = 0;

@@ -58,7 +58,7 @@ namespace VVVV.Utils.VMath
             get { return new Matrix4x4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1); }
         }
 
-        /// <summary>Gauss-Jordan elimination with partial pivoting.</summary>
+        // Gauss-Jordan elimination with partial pivoting.
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
             var r = IdentityMatrix;
@@ -86,7 +86,7 @@ namespace VVVV.Utils.VMath
 
     public static class Matrix4x4Utils
     {
-        /// <summary>Scale from the rows' lengths, rotation as XYZ euler angles in radians, translation from row 4.</summary>
+        // Scale from the rows' lengths, rotation as XYZ euler angles in radians, translation from row 4.
         public static void Decompose(Matrix4x4 m, out Vector3D scale, out Vector3D rotation, out Vector3D translation)
         {
             var s = new double[3];
@@ -119,7 +119,7 @@ namespace VVVV.SkeletonInterfaces
         IJoint DeepCopy();
     }
 
-    /// <summary>A joint hierarchy; JointTable lists its joints by name, depth-first from Root.</summary>
+    // A joint hierarchy; JointTable lists its joints by name, depth-first from Root.
     public class Skeleton
     {
         public IJoint Root;

@@ -91,7 +91,7 @@ namespace VVVV.PluginInterfaces.V2
         SpreadStream Stream { get; }
     }
 
-    /// <summary>Slice i of a spread with n slices is slice i mod n.</summary>
+    // Slice i of a spread with n slices is slice i mod n.
     public class Spread<T> : ISpread<T>
     {
         private readonly List<T> FData = new List<T>();
@@ -113,17 +113,17 @@ namespace VVVV.PluginInterfaces.V2
             set { this.FData[this.Wrap(slice)] = value; this.FStream.IsChanged = true; }
         }
 
-        public SpreadStream Stream { get { return this.FStream; } }
+        public SpreadStream Stream => this.FStream;
 
         private int Wrap(int slice) { int n = this.FData.Count; return ((slice % n) + n) % n; }
     }
 
-    /// <summary>A node's pin; an input connected to an output reads the output's slices.</summary>
+    // A node's pin; an input connected to an output reads the output's slices.
     public class Pin<T> : Spread<T>
     {
         public ISpread<T> Source;
 
-        public bool IsConnected { get { return this.Source != null; } }
+        public bool IsConnected => this.Source != null;
 
         public override int SliceCount
         {
@@ -138,15 +138,13 @@ namespace VVVV.PluginInterfaces.V2
         }
     }
 
-    /// <summary>Enum definitions by name: their entries and default entry.</summary>
+    // The default entry of each enum, by name.
     public static class EnumManager
     {
-        internal static readonly Dictionary<string, string[]> Entries = new Dictionary<string, string[]>();
         internal static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>();
 
         public static void UpdateEnum(string enumName, string defaultEntry, string[] entries)
         {
-            Entries[enumName] = entries;
             Defaults[enumName] = defaultEntry;
         }
     }
@@ -154,14 +152,14 @@ namespace VVVV.PluginInterfaces.V2
 
 namespace VVVV.Hosting
 {
-    /// <summary>An enum input: follows its enum's default until a caller picks an entry.</summary>
+    // An enum input: follows its enum's default until a caller picks an entry.
     public class EnumPin : IEnumIn
     {
         internal string SubType, Picked;
         internal bool Changed = true;
 
-        public int SliceCount { get { return 1; } }
-        public bool PinIsChanged { get { return this.Changed; } }
+        public int SliceCount => 1;
+        public bool PinIsChanged => this.Changed;
         public void SetSubType(string enumName) { this.SubType = enumName; }
         public void GetString(int slice, out string value) { value = this.Picked ?? EnumManager.Defaults[this.SubType]; }
     }
@@ -200,7 +198,7 @@ namespace VVVV.Hosting
             (this.Node as IPartImportsSatisfiedNotification)?.OnImportsSatisfied();
         }
 
-        public Pin<T> Pin<T>(string name) { return (Pin<T>)this.Pins[name]; }
+        public Pin<T> Pin<T>(string name) => (Pin<T>)this.Pins[name];
 
         public void Connect(Host output, string outputName, string inputName)
         {
@@ -215,7 +213,7 @@ namespace VVVV.Hosting
             pin.Changed = true;
         }
 
-        /// <summary>One frame: Evaluate, then the inputs' change flags are cleared.</summary>
+        // One frame: Evaluate, then the inputs' change flags are cleared.
         public void Frame()
         {
             int spreadMax = this.Inputs.Max(p => (int)p.GetType().GetProperty("SliceCount").GetValue(p));

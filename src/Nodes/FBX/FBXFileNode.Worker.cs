@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 
 using VVVV.Core.Logging;
@@ -130,20 +129,27 @@ namespace VVVV.Nodes.FBX
                     w.Write(64);
                     w.Write(count);
                     w.Write(fps);
-                    var time = new FbxTime();
-                    foreach (FBXJoint joint in this.FSkeleton.JointTable.Values.OrderBy(j => j.Id))
-                    {
-                        for (int i = 0; i < count; i++)
-                        {
-                            time.SetSecondDouble(start + i / (double)fps);
-                            var m = joint.AttachedNode->EvaluateGlobalTransform(time);
-                            for (int k = 0; k < 16; k++) w.Write((float)m[k / 4, k % 4]);
-                        }
-                    }
+                    this.BakeJoint(w, (FBXJoint)this.FSkeleton.Root, start, count, fps);
                 }
                 this.Report(LogType.Message, "Baked " + stack->GetName() + ": " + count + " samples");
             }
             this.FBakingAnims[0] = false;
+        }
+
+        /// <summary>Writes the joint's samples, then its children's, which is the order of their ids.</summary>
+        private void BakeJoint(BinaryWriter w, FBXJoint joint, double start, int count, int fps)
+        {
+            var time = new FbxTime();
+            for (int i = 0; i < count; i++)
+            {
+                time.SetSecondDouble(start + i / (double)fps);
+                var m = joint.AttachedNode->EvaluateGlobalTransform(time);
+                for (int k = 0; k < 16; k++) w.Write((float)m[k / 4, k % 4]);
+            }
+            foreach (FBXJoint child in joint.Children)
+            {
+                this.BakeJoint(w, child, start, count, fps);
+            }
         }
 
         private void Report(LogType type, string text)

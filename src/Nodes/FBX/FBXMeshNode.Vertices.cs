@@ -105,6 +105,7 @@ namespace VVVV.Nodes.FBX
                     for (int k = 0; k < skin->GetClusterCount(); k++)
                     {
                         var cluster = skin->GetCluster(k);
+                        if (cluster->GetLink() == null) continue;
                         var binding = this.BindBone(cluster, meshNode);
                         bindings.SliceCount++;
                         bindings[bindings.SliceCount - 1] = binding;
