@@ -41,7 +41,7 @@ namespace VVVV.Nodes.FBX
         public void AddObjectToTree(FbxObject* obj, TreeNode parent)
         {
             var item = parent.Nodes.Add(obj->GetTypeName() + " " + obj->GetName());
-            if (parent.Parent == null) parent.Expand();
+            if (parent.Level < 2) parent.Expand();
             for (int i = 0; i < obj->GetSrcObjectCount(); i++)
             {
                 this.AddObjectToTree(obj->GetSrcObject(i), item);
