@@ -76,7 +76,7 @@ namespace fbxsdk
                 var rec = new Rec { Name = s.Substring(i, k - i).Trim() };
                 parent.C.Add(rec);
                 i = k + 1;
-                bool comma = true;
+                bool comma = false;
                 while (i < s.Length)
                 {
                     char c = s[i];
