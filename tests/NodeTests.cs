@@ -162,6 +162,18 @@ public class NodeTests
     }
 
     [Fact]
+    public void MeshGeneratesNormalsAndAllocatesPrevPos()
+    {
+        var mesh = Import("test.fbx", h => { h.Pin<bool>("Generate Normals")[0] = h.Pin<bool>("CW Winding For Generated Normals")[0] = h.Pin<bool>("Allocate PREVPOS Component")[0] = true; }, typeof(FBXMeshNode))[1];
+        Assert.Equal(84, mesh.Pin<int>("Vertex Size")[0]);
+        var v = new BinaryReader(mesh.Pin<Stream>("Vertices")[0]);
+        v.BaseStream.Position = 84 + 12;
+        Assert.Equal(new[] { 0f, 0, -1 }, Enumerable.Range(0, 3).Select(i => v.ReadSingle()));
+        v.BaseStream.Position = 84 + 56;
+        Assert.Equal(new[] { 1f, -1, 0 }, Enumerable.Range(0, 3).Select(i => v.ReadSingle()));
+    }
+
+    [Fact]
     public void MeshRemovesBadPolygonsAndFollowsNodePath()
     {
         var hosts = Import("test.fbx", null, typeof(FBXMeshNode));
