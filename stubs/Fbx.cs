@@ -118,7 +118,7 @@ namespace fbxsdk
         internal readonly List<FbxObj> Dst = new List<FbxObj>();
         private IntPtr Ptr;
 
-        // Scene: its objects' records, the root node, the current stack. Importer: the file's records.
+        // Scene: the root node and the current stack. Importer: the file's records, version and error.
         internal Rec File;
         internal FbxObj Root, Stack;
         internal int Version;
@@ -127,6 +127,7 @@ namespace fbxsdk
         // Mesh: control points, polygons as control point indices, layer elements by polygon vertex.
         internal List<Vector3D> Cp;
         internal List<int[]> Polys;
+        internal int[] Starts;
         internal Dictionary<string, List<double[]>> El;
         internal List<string> UVSets;
 
@@ -365,7 +366,6 @@ namespace fbxsdk
         {
             var file = this.O.File;
             var s = FbxObj.Of(scene);
-            s.File = file;
             s.Name = file["Documents"]?["Document"] != null ? FbxObj.Clean(file["Documents"]["Document"].P[1]) : "";
             s.Root = new FbxObj { Type = "FbxNode", Name = "RootNode", Scene = s };
             var byId = new Dictionary<long, FbxObj> { { 0, s.Root } };
@@ -471,7 +471,16 @@ namespace fbxsdk
         public int GetPolygonCount() => this.O.Polys.Count;
         public int GetPolygonSize(int polygon) => this.O.Polys[polygon].Length;
         public int GetPolygonVertex(int polygon, int position) => this.O.Polys[polygon][position];
-        private int GetPolygonVertexIndex(int polygon) => this.O.Polys.Take(polygon).Sum(p => p.Length);
+        private int GetPolygonVertexIndex(int polygon)
+        {
+            var o = this.O;
+            if (o.Starts == null)
+            {
+                o.Starts = new int[o.Polys.Count];
+                for (int p = 1; p < o.Polys.Count; p++) o.Starts[p] = o.Starts[p - 1] + o.Polys[p - 1].Length;
+            }
+            return o.Starts[polygon];
+        }
         public void GetUVSetNames(List<string> names) { names.AddRange(this.O.UVSets); }
         public FbxLayerElement GetElementTangent(int index = 0) => this.Element("Tangent");
         public FbxLayerElement GetElementBinormal(int index = 0) => this.Element("Binormal");
@@ -683,6 +692,7 @@ namespace fbxsdk
                     pv += p.Length;
                 }
                 m.Polys = polys;
+                m.Starts = null;
                 m.El = el;
             }
             return dropped;
