@@ -114,6 +114,10 @@ public class NodeTests
         Frames(hosts, 1);
         Assert.Equal(1.5, skeletons[0].JointTable["Spine"].CombinedTransform[3, 0], 4);
         Assert.Equal(0.5, node.Pin<double>("Absolute Time")[0], 4);
+        node.Pin<double>("Time").SliceCount = 3;
+        node.Pin<double>("Time")[2] = 0.5;
+        Frames(hosts, 1);
+        Assert.Equal(1.5, skeletons[2].JointTable["Spine"].CombinedTransform[3, 0], 4);
 
         // Another entry reads its own file; one whose header is bad leaves the joints as they were.
         var folder = hosts[0].Pin<FBXSceneWrapper>("Scene")[0].FbmFolder;
@@ -123,8 +127,11 @@ public class NodeTests
         File.WriteAllBytes(Path.Combine(folder, "Other.fbba"), other);
         BitConverter.GetBytes(1).CopyTo(other, 4);
         File.WriteAllBytes(Path.Combine(folder, "Bad.fbba"), other);
-        node.Pick("AnimStack", "Other");
-        Frames(hosts, 1);
+        using (File.OpenRead(Path.Combine(folder, "Other.fbba")))
+        {
+            node.Pick("AnimStack", "Other");
+            Frames(hosts, 1);
+        }
         Assert.Equal(7, skeletons[0].JointTable["Spine"].CombinedTransform[3, 0], 4);
         node.Pick("AnimStack", "Bad");
         Frames(hosts, 1);

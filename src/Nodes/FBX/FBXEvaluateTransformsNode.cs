@@ -107,6 +107,7 @@ namespace VVVV.Nodes.FBX
                 return;
             }
             
+            bool sameSlices = this.FSkeletonOutput.SliceCount == this.SprMax;
             this.FSkeletonOutput.SliceCount = this.SprMax;
             this.FAbsTime.SliceCount = this.SprMax;
             this.BakedAnimStack.SliceCount = this.SprMax;
@@ -117,9 +118,9 @@ namespace VVVV.Nodes.FBX
 
             string guid = this.FScene[0].GUID;
 
-            // Same scene: skeletons are reused and only re-evaluated when AnimStack or Time
-            // changed.
-            if (this.PrevSceneGUID.Equals(guid))
+            // Same scene and slice count: skeletons are reused and only re-evaluated when
+            // AnimStack or Time changed.
+            if (this.PrevSceneGUID.Equals(guid) && sameSlices)
             {
                 if (!this.FAnimStackIn.PinIsChanged && !this.FTimeIn.Stream.IsChanged)
                 {
@@ -136,8 +137,8 @@ namespace VVVV.Nodes.FBX
             }
             else
             {
-                // New scene: joint name/ID/parent outputs are rebuilt and every slice gets a fresh
-                // deep copy of the hierarchy.
+                // New scene or slice count: joint name/ID/parent outputs are rebuilt and every
+                // slice gets a fresh deep copy of the hierarchy.
                 this.FJointList.SliceCount = this.FScene[0].NodeHierarchy.JointTable.Count;
                 this.FJointIDs.SliceCount = this.FScene[0].NodeHierarchy.JointTable.Count;
                 this.FJointPIDs.SliceCount = this.FScene[0].NodeHierarchy.JointTable.Count;
@@ -216,7 +217,7 @@ namespace VVVV.Nodes.FBX
                 // place.
                 if (!File.Exists(bakedFilePath)) return;
 
-                FileStream input = new FileStream(bakedFilePath, FileMode.Open);
+                FileStream input = new FileStream(bakedFilePath, FileMode.Open, FileAccess.Read);
                 
                 if(this.BakedAnimStack[ii] != null) this.BakedAnimStack[ii]?.Dispose();
 
