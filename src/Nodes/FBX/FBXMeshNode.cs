@@ -65,19 +65,19 @@ namespace VVVV.Nodes.FBX
         public ISpread<Vector3D> FBBMax;
         [Output("Has Skinning", Order=14)]
         public ISpread<bool> FHasSkinning;
-        [Output("Bone Bindings", Order=15, BinOrder=0x10)]
+        [Output("Bone Bindings", Order=15, BinOrder=16)]
         public ISpread<ISpread<SkinningBoneBinding>> FBoneBindings;
-        [Output("Skinning Data", Order=0x17)]
+        [Output("Skinning Data", Order=23)]
         public ISpread<Stream> FSkinning;
-        [Output("Weight Count", Order=0x18)]
+        [Output("Weight Count", Order=24)]
         public ISpread<int> FWeightCount;
-        [Output("Has BlendShapes", Order=0x19)]
+        [Output("Has BlendShapes", Order=25)]
         public ISpread<bool> FHasBlendShapes;
-        [Output("Shapes", Order=0x1a)]
+        [Output("Shapes", Order=26)]
         public ISpread<Stream> FShapes;
-        [Output("Shape Metadata", Order=0x1b)]
+        [Output("Shape Metadata", Order=27)]
         public ISpread<ShapeData> FShapeMeta;
-        [Output("Evaluated", Order=0x1d)]
+        [Output("Evaluated", Order=29)]
         public ISpread<bool> FEvaled;
         [Output("Error", IsBang=true, Order=30)]
         public ISpread<string> FError;
@@ -108,11 +108,11 @@ namespace VVVV.Nodes.FBX
             this.FVertexLayout.SliceCount = 6;
             this.FVertexLayout[0] = new VertexComponent("POSITION", "R32G32B32_Float", 12, 0, 0);
             this.FVertexLayout[1] = new VertexComponent("NORMAL", "R32G32B32_Float", 12, 12, 0);
-            this.FVertexLayout[2] = new VertexComponent("SUBSETID", "R32_UInt", 4, 0x18, 0);
-            this.FVertexLayout[3] = new VertexComponent("MATERIALID", "R32_UInt", 4, 0x1c, 0);
-            this.FVertexLayout[4] = new VertexComponent("SUBSETVERTEXID", "R32_UInt", 4, 0x20, 0);
-            this.FVertexLayout[5] = new VertexComponent("FEATUREFLAGS", "R32_UInt", 4, 0x24, 0);
-            this.FVertSize[0] = 0x28;
+            this.FVertexLayout[2] = new VertexComponent("SUBSETID", "R32_UInt", 4, 24, 0);
+            this.FVertexLayout[3] = new VertexComponent("MATERIALID", "R32_UInt", 4, 28, 0);
+            this.FVertexLayout[4] = new VertexComponent("SUBSETVERTEXID", "R32_UInt", 4, 32, 0);
+            this.FVertexLayout[5] = new VertexComponent("FEATUREFLAGS", "R32_UInt", 4, 36, 0);
+            this.FVertSize[0] = 40;
         }
 
         public virtual void Evaluate(int SpreadMax)
@@ -138,32 +138,28 @@ namespace VVVV.Nodes.FBX
                         this.ReadyToWork = false;
                         this.VertsEvalFinished = false;
                         // Buffers from the previous run are disposed before a new run is queued.
-                        MemoryStream verticesThread = this.VerticesThread;
-                        if (verticesThread != null)
+                        if (this.VerticesThread != null)
                         {
-                            verticesThread.Dispose();
-                            MemoryStream shapesThread = this.ShapesThread;
-                            if (shapesThread != null)
+                            this.VerticesThread.Dispose();
+                            if (this.ShapesThread != null)
                             {
-                                shapesThread.Dispose();
+                                this.ShapesThread.Dispose();
                             }
-                            MemoryStream skinningThread = this.SkinningThread;
-                            if (skinningThread != null)
+                            if (this.SkinningThread != null)
                             {
-                                skinningThread.Dispose();
+                                this.SkinningThread.Dispose();
                             }
                         }
-                        Dictionary<string, int> materialNodeOffsets = this.MaterialNodeOffsets;
-                        if (materialNodeOffsets != null)
+                        if (this.MaterialNodeOffsets != null)
                         {
-                            materialNodeOffsets.Clear();
+                            this.MaterialNodeOffsets.Clear();
                         }
                         // Evaluated stays false from queueing until the finished result has been
                         // copied out.
                         this.FEvaled[0] = false;
                         // Action is assigned before Set is raised, so the job is in place when the
                         // worker is signalled.
-                        this.FScene[0].FBXThreadContext.Action = new Action(this.FBXEvaluateVertices);
+                        this.FScene[0].FBXThreadContext.Action = this.FBXEvaluateVertices;
                         this.FScene[0].FBXThreadContext.Set = true;
                     }
                     if (this.VertsEvalFinished)
@@ -179,33 +175,33 @@ namespace VVVV.Nodes.FBX
                         // Output streams are reused. SetLength trims any tail left from a longer
                         // previous mesh, and both streams are rewound before and after copying so
                         // readers start at byte 0.
-                        this.FVertices[0].Position = (long) 0;
+                        this.FVertices[0].Position = 0;
                         this.FVertices[0].SetLength(this.VerticesThread.Length);
-                        this.FVertices[0].Position = (long) 0;
-                        this.VerticesThread.Position = (long) 0;
+                        this.FVertices[0].Position = 0;
+                        this.VerticesThread.Position = 0;
                         this.VerticesThread.CopyTo(this.FVertices[0]);
-                        this.VerticesThread.Position = (long) 0;
+                        this.VerticesThread.Position = 0;
                         // Shapes and skinning follow the same copy pattern as vertices.
                         if (this.FShapes[0] == null)
                         {
                             this.FShapes[0] = new MemoryStream();
                         }
-                        this.FShapes[0].Position = (long) 0;
+                        this.FShapes[0].Position = 0;
                         this.FShapes[0].SetLength(this.ShapesThread.Length);
-                        this.FShapes[0].Position = (long) 0;
-                        this.ShapesThread.Position = (long) 0;
+                        this.FShapes[0].Position = 0;
+                        this.ShapesThread.Position = 0;
                         this.ShapesThread.CopyTo(this.FShapes[0]);
-                        this.ShapesThread.Position = (long) 0;
+                        this.ShapesThread.Position = 0;
                         if (this.FSkinning[0] == null)
                         {
                             this.FSkinning[0] = new MemoryStream();
                         }
-                        this.FSkinning[0].Position = (long) 0;
+                        this.FSkinning[0].Position = 0;
                         this.FSkinning[0].SetLength(this.SkinningThread.Length);
-                        this.FSkinning[0].Position = (long) 0;
-                        this.SkinningThread.Position = (long) 0;
+                        this.FSkinning[0].Position = 0;
+                        this.SkinningThread.Position = 0;
                         this.SkinningThread.CopyTo(this.FSkinning[0]);
-                        this.SkinningThread.Position = (long) 0;
+                        this.SkinningThread.Position = 0;
                     }
                 }
             }
@@ -227,22 +223,16 @@ namespace VVVV.Nodes.FBX
             string key = string.Concat(name, semid.ToString());
             if (!this.VertexLayout.ContainsKey(key))
             {
-                int num = 0;
-                Dictionary<string, VertexComponent>.ValueCollection.Enumerator enumerator1 = this.VertexLayout.Values.GetEnumerator();
-                if (enumerator1.MoveNext())
+                int offset = 0;
+                foreach (VertexComponent component in this.VertexLayout.Values)
                 {
-                    do
-                    {
-                        VertexComponent local2 = enumerator1.Current;
-                        num += local2.Size;
-                    }
-                    while (enumerator1.MoveNext());
+                    offset += component.Size;
                 }
-                this.VertexLayout.Add(key, new VertexComponent(name, format, size, num, semid));
+                this.VertexLayout.Add(key, new VertexComponent(name, format, size, offset, semid));
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Resources are released only on an explicit Dispose call, not from a finalizer path.
             if (disposing)
