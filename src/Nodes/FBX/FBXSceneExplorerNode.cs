@@ -35,7 +35,7 @@ namespace VVVV.Nodes.FBX
                     // below instead, so one frame never queues both.
                     if ((this.prevshow != this.FShow[0]) && this.PrevSceneGUID.Equals(pActualSceneGUID))
                     {
-                        this.FScene[0].FBXThreadContext.Action = new Action(this.FBXEvaluate);
+                        this.FScene[0].FBXThreadContext.Action = this.FBXEvaluate;
                         this.FScene[0].FBXThreadContext.Set = true;
                     }
                     this.prevshow = this.FShow[0];
@@ -44,7 +44,7 @@ namespace VVVV.Nodes.FBX
                     if (!this.PrevSceneGUID.Equals(pActualSceneGUID))
                     {
                         this.PrevSceneGUID = pActualSceneGUID;
-                        this.FScene[0].FBXThreadContext.Action = new Action(this.FBXEvaluate);
+                        this.FScene[0].FBXThreadContext.Action = this.FBXEvaluate;
                         this.FScene[0].FBXThreadContext.Set = true;
                     }
                 }
@@ -83,17 +83,16 @@ namespace VVVV.Nodes.FBX
                 {
                     this.Window.SceneTreeNode.FirstNode.Remove();
                 }
-                this.Window.AddNodeToTree(Module1.GetRootNode(this.FScene[0].Object), this.Window.SceneTreeNode);
+                this.Window.AddNodeToTree(this.FScene[0].Object->GetRootNode(), this.Window.SceneTreeNode);
                 this.Window.AddObjectToTree((FbxObject*) this.FScene[0].Object, this.Window.ObjectTreeNode);
                 this.Window.Update();
             }
             else
             {
                 // Hides only the window this node last created. Before any show it is null.
-                FBXSceneExplorerWindow window = this.Window;
-                if (window != null)
+                if (this.Window != null)
                 {
-                    window.Hide();
+                    this.Window.Hide();
                 }
             }
         }

@@ -48,12 +48,4 @@ namespace VVVV.Nodes.FBX
             }
         }
     }
-
-    public static unsafe class Module1
-    {
-        public static FbxNode* GetRootNode(FbxScene* scene)
-        {
-            return scene->GetRootNode();
-        }
-    }
 }
