@@ -207,8 +207,6 @@ namespace VVVV.Nodes.FBX
             // changed; otherwise the cached stream for this slice is reused.
             if (this.FAnimStackIn.PinIsChanged || !this.PrevSceneGUID.Equals(this.FScene[0].GUID) || this.PrevSprMax != this.SprMax)
             {
-                AnimStackName = null;
-
                 this.FAnimStackIn.GetString(ii, out AnimStackName);
 
                 string bakedFilePath = Path.Combine(this.FScene[0].FbmFolder, AnimStackName + ".fbba");
@@ -219,7 +217,7 @@ namespace VVVV.Nodes.FBX
 
                 FileStream input = new FileStream(bakedFilePath, FileMode.Open, FileAccess.Read);
                 
-                if(this.BakedAnimStack[ii] != null) this.BakedAnimStack[ii]?.Dispose();
+                if(this.BakedAnimStack[ii] != null) this.BakedAnimStack[ii].Dispose();
 
                 this.BakedAnimStack[ii] = new MemoryStream();
 
@@ -252,21 +250,21 @@ namespace VVVV.Nodes.FBX
 
             // Absolute mode: seconds times rate, e.g. 2.5 s at 30 fps is sample 75.0. Relative
             // mode maps time 0..1 onto the whole clip, e.g. 0.5 with 61 samples is 30.0.
-            double AbsSampePos = this.SampRate[ii] * AbsTimeSec;
+            double AbsSamplePos = this.SampRate[ii] * AbsTimeSec;
             if(FRelative[ii])
             {
-                AbsSampePos = (this.SampCount[ii] - 1) * AbsTimeSec;
+                AbsSamplePos = (this.SampCount[ii] - 1) * AbsTimeSec;
             }
 
             // Reports the resulting position in seconds; in relative mode this converts the
             // normalized time back to seconds.
-            FAbsTime[ii] = AbsSampePos / (double)this.SampRate[ii];
+            FAbsTime[ii] = AbsSamplePos / this.SampRate[ii];
 
             int mSampCount = this.SampCount[ii];
             // Wraps to loop; e.g. position 75.4 with 61 samples gives interval 15, fraction 0.4.
             // Negative times give a negative index here.
-            int IntegerPart = (int)Math.Floor(AbsSampePos) % (mSampCount - 1);
-            double FractionalPart = AbsSampePos - Math.Floor(AbsSampePos);
+            int IntegerPart = (int)Math.Floor(AbsSamplePos) % (mSampCount - 1);
+            double FractionalPart = AbsSamplePos - Math.Floor(AbsSamplePos);
 
             Matrix4x4 tmat;
             Matrix4x4 parmat;
@@ -291,20 +289,20 @@ namespace VVVV.Nodes.FBX
                         // Each joint owns a contiguous block of count*size bytes after the 12-byte
                         // header, addressed by joint Id; e.g. Id 3, 61 samples of 64 bytes starts
                         // at 3*3904+12 = 11724.
-                        int NodeOfset = mSampCount * this.SampSize[ii];
-                        int c = bone.Id * NodeOfset + 12;
+                        int NodeOffset = mSampCount * this.SampSize[ii];
+                        int c = bone.Id * NodeOffset + 12;
                         tmat = FBXUtils.ReadSampleLinear(this.BakedAnimStack[ii], IntegerPart, FractionalPart, c, this.SampSize[ii], this.SampCount[ii] - 1);
 
                         var parent = bone.Parent as FBXJoint;
 
                         if (parent != null)
                         {
-                            int parentNodeOfset = mSampCount * this.SampSize[ii];
-                            int parentc = parent.Id * parentNodeOfset + 12;
+                            int parentNodeOffset = mSampCount * this.SampSize[ii];
+                            int parentc = parent.Id * parentNodeOffset + 12;
 
                             if(parent.Id == 0)
                             {
-                                bone.BaseTransform = (tmat);
+                                bone.BaseTransform = tmat;
                             }
                             else if (this.HasSamples(ii, parent.Id))
                             {
