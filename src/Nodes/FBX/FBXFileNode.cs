@@ -63,7 +63,7 @@ namespace VVVV.Nodes.FBX
         public Pin<bool> FReload;
         
         [Output("Scene")]
-        public ISpread<FBXSceneWrapper> FSCene;
+        public ISpread<FBXSceneWrapper> FScene;
 
         [Output("Version")]
         public ISpread<string> FVersion;
@@ -142,7 +142,7 @@ namespace VVVV.Nodes.FBX
             // rest of this partial class drives that flag.
             if (this.FImporting[0] && !this.FBXMainThreadContext.Working)
             {
-                this.FSCene[0] = this.SceneW;
+                this.FScene[0] = this.SceneW;
                 this.FImporting[0] = false;
             }
 
