@@ -3,7 +3,6 @@ using VVVV.SkeletonInterfaces;
 using VVVV.Utils.VMath;
 
 using fbxsdk;
-using System.Runtime.InteropServices;
 
 namespace VVVV.FBX
 {
@@ -180,7 +179,6 @@ namespace VVVV.FBX
             return n;
         }
 
-        [return:MarshalAs(UnmanagedType.U1)]
         public bool IsInvalid()
         {
             return Invalid;

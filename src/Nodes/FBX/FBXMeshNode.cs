@@ -6,7 +6,6 @@ namespace VVVV.Nodes.FBX
     using System.ComponentModel.Composition;
     using System.Drawing;
     using System.IO;
-    using System.Runtime.InteropServices;
     using System.Runtime.InteropServices.ComTypes;
     using System.Windows.Forms;
     using VVVV.FBX;

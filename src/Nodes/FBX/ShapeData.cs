@@ -1,7 +1,6 @@
 namespace VVVV.Nodes.FBX
 {
     using System;
-    using System.Runtime.InteropServices;
 
     /// <summary>
     /// Holds the first shape offset, per-shape size and shape count as given. Nothing is validated,
@@ -24,7 +23,7 @@ namespace VVVV.Nodes.FBX
         {
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 

@@ -1,7 +1,6 @@
 namespace VVVV.Nodes.FBX
 {
     using System;
-    using System.Runtime.InteropServices;
     using VVVV.FBX;
     using VVVV.Utils.VMath;
 
@@ -20,7 +19,7 @@ namespace VVVV.Nodes.FBX
         public Matrix4x4 GeometricTransform;
         public Matrix4x4 Parent;
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 
