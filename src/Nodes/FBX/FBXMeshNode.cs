@@ -118,7 +118,7 @@ namespace VVVV.Nodes.FBX
         {
             // Only slice 0 of the scene input is used. Nothing happens without a connected,
             // non-null scene.
-            if (this.FScene.IsConnected && ((this.FScene.SliceCount > 0) && (this.FScene[0] != null)))
+            if (this.FScene.IsConnected && this.FScene.SliceCount > 0 && this.FScene[0] != null)
             {
                 string pSceneGUID = this.FScene[0].GUID;
                 // A new scene GUID or the Re-evaluate bang latches ReadyToWork, so the request
@@ -219,7 +219,7 @@ namespace VVVV.Nodes.FBX
             }
             // The key is the name plus the semantic index, e.g. TEXCOORD and 1 give TEXCOORD1. A
             // repeated key is ignored, leaving the first entry and its offset.
-            string key = string.Concat(name, semid.ToString());
+            string key = name + semid;
             if (!this.VertexLayout.ContainsKey(key))
             {
                 int offset = 0;

@@ -26,14 +26,14 @@ namespace VVVV.Nodes.FBX
 
         public virtual void Evaluate(int SpreadMax)
         {
-            if (this.FScene.IsConnected && ((this.FScene.SliceCount > 0) && (this.FScene[0] != null)))
+            if (this.FScene.IsConnected && this.FScene.SliceCount > 0 && this.FScene[0] != null)
             {
                 string pActualSceneGUID = this.FScene[0].GUID;
                 if (!this.FScene[0].FBXThreadContext.Working)
                 {
                     // Toggling Show for the same scene reruns FBXEvaluate. A new scene is handled
                     // below instead, so one frame never queues both.
-                    if ((this.prevshow != this.FShow[0]) && this.PrevSceneGUID.Equals(pActualSceneGUID))
+                    if (this.prevshow != this.FShow[0] && this.PrevSceneGUID.Equals(pActualSceneGUID))
                     {
                         this.FScene[0].FBXThreadContext.Action = this.FBXEvaluate;
                         this.FScene[0].FBXThreadContext.Set = true;
